@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 // Drives TaskWindow as Main makes it, on one STA thread with a WindowsFormsSynchronizationContext,
@@ -73,6 +74,21 @@ static class Harness {
 
   public static void Send(TaskWindow window, string message) {
     Page(window, "chrome.webview.postMessage(" + message + ")");
+    Pump();
+  }
+
+  // A message as WebView2 hands it over from a page at another source.
+  public static void Receive(TaskWindow window, string source, string json) {
+    var message = new CoreWebView2WebMessageReceivedEventArgs();
+    typeof(CoreWebView2WebMessageReceivedEventArgs).GetProperty("Source").SetValue(message, source);
+    typeof(CoreWebView2WebMessageReceivedEventArgs).GetProperty("WebMessageAsJson").SetValue(message, json);
+    typeof(TaskWindow).GetMethod("Message", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { null, message });
+    Pump();
+  }
+
+  public static void WndProc(TaskWindow window, int message, int wparam) {
+    var args = new object[] { Message.Create(window.Handle, message, new IntPtr(wparam), IntPtr.Zero) };
+    typeof(Form).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, args);
     Pump();
   }
 
