@@ -92,6 +92,11 @@ static class Harness {
     Pump();
   }
 
+  public static void Tick(TaskWindow window, string timer) {
+    typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Field(window, timer), new object[] { EventArgs.Empty });
+    Pump();
+  }
+
   public static object Field(TaskWindow window, string name) {
     return typeof(TaskWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
   }
