@@ -98,9 +98,7 @@ namespace Microsoft.Web.WebView2.Core {
     public bool Cancel { get; set; }
   }
 
-  public class CoreWebView2NavigationCompletedEventArgs : EventArgs {
-    public bool IsSuccess { get; internal set; }
-  }
+  public class CoreWebView2NavigationCompletedEventArgs : EventArgs { }
 
   public class CoreWebView2NewWindowRequestedEventArgs : EventArgs {
     public string Uri { get; internal set; }
@@ -154,7 +152,7 @@ namespace Microsoft.Web.WebView2.Core {
         readsInput = false;
         new Thread(ReadInput) { IsBackground = true }.Start();
       }
-      NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = true });
+      NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
     }
 
     // Each line of standard input runs as script in the page that is current when it arrives.
