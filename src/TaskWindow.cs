@@ -85,8 +85,8 @@ partial class TaskWindow : Form {
     FormClosing+=(s,e)=>{
       if(petWindow!=null){petWindow.Close();petWindow=null;}
       // Closing without quitting only hides to the tray; the hotkey and timers are released only
-      // on a real quit or in preview.
-      if(!quitting&&!preview){e.Cancel=true;SaveSettings();Hide();}
+      // on a real quit, a Windows shutdown or sign-out, or in preview.
+      if(!quitting&&!preview&&e.CloseReason!=CloseReason.WindowsShutDown){e.Cancel=true;SaveSettings();Hide();}
       else{SaveSettings();if(!preview)UnregisterHotKey(Handle,191);tray.Dispose();reminders.Stop();foldTimer.Stop();}};
 
     Shown+=async(s,e)=>{

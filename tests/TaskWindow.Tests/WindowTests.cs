@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
@@ -129,6 +130,12 @@ public class WindowTests {
       Harness.TrayItem(window, 2).PerformClick();
       Harness.Pump();
       Assert.True(window.IsDisposed);
+      // A Windows shutdown or sign-out is not vetoed.
+      window = Harness.Start();
+      var shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+      typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { shutdown });
+      Assert.False(shutdown.Cancel);
+      window.Dispose();
     });
   }
 
