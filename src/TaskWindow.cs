@@ -113,8 +113,8 @@ partial class TaskWindow : Form {
             // environment, so it sees the same login cookies.
             if(Trusted(requested)&&(requested.AbsolutePath=="/widget-api/attachment"||Regex.IsMatch(requested.AbsolutePath,@"^/desk-api/[a-f0-9-]{36}/file$"))){
               var viewer=new Form{Text="GARRORO · 截图附件",Size=new Size(760,660),StartPosition=FormStartPosition.CenterParent,BackColor=surface,Icon=Icon};
-              var button=new WebView2{Dock=DockStyle.Fill,DefaultBackgroundColor=surface};viewer.Controls.Add(button);viewer.Show(this);
-              await button.EnsureCoreWebView2Async(environment);button.CoreWebView2.Navigate(args.Uri);
+              var viewerWeb=new WebView2{Dock=DockStyle.Fill,DefaultBackgroundColor=surface};viewer.Controls.Add(viewerWeb);viewer.Show(this);
+              await viewerWeb.EnsureCoreWebView2Async(environment);viewerWeb.CoreWebView2.Navigate(args.Uri);
             }else if(requested.Scheme=="https")OpenBrowser(args.Uri);}};
         // The old login must be imported before the first navigation so the page loads already
         // signed in.
@@ -189,13 +189,13 @@ partial class TaskWindow : Form {
   Size Fit(Size requested){Rectangle area=Screen.FromControl(this).WorkingArea;return new Size(Math.Min(area.Width-20,requested.Width),Math.Min(area.Height-20,requested.Height));}
   void Clamp(){Rectangle area=Screen.FromControl(this).WorkingArea;Left=Math.Max(area.Left,Math.Min(area.Right-Width,Left));Top=Math.Max(area.Top,Math.Min(area.Bottom-Height,Top));}
   void Snap(){if(preview)return;
-    Rectangle a=Screen.FromControl(this).WorkingArea;bool h=false;
+    Rectangle a=Screen.FromControl(this).WorkingArea;bool side=false;
     // Edges within 22 pixels snap; only a left or right snap starts the auto-fold countdown.
-    if(Math.Abs(Left-a.Left)<22){Left=a.Left;h=true;}else if(Math.Abs(Right-a.Right)<22){Left=a.Right-Width;h=true;}
+    if(Math.Abs(Left-a.Left)<22){Left=a.Left;side=true;}else if(Math.Abs(Right-a.Right)<22){Left=a.Right-Width;side=true;}
     if(Math.Abs(Top-a.Top)<22)Top=a.Top;if(Math.Abs(Bottom-a.Bottom)<22)Top=a.Bottom-Height;
     SaveSettings();
     // Stop then Start restarts the 1.6 second countdown on each snap.
-    if(h&&!folded&&!editing&&!string.IsNullOrEmpty(owner)){foldTimer.Stop();foldTimer.Start();}}
+    if(side&&!folded&&!editing&&!string.IsNullOrEmpty(owner)){foldTimer.Stop();foldTimer.Start();}}
   void Fold(){
     if(folded||editing)return;
     restoreBounds=Bounds;folded=true;
