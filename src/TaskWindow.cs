@@ -204,7 +204,7 @@ partial class TaskWindow : Form {
       Rectangle d=Screen.FromPoint(new Point((int)x,(int)y)).WorkingArea;
       // The pet widget is 88x112 and goes to the nearer side edge, judged by its centre (x+44).
       petWindow.Left=x+44<d.Left+d.Width/2?d.Left:d.Right-88;
-      petWindow.Top=Math.Max((double)d.Top,Math.Min((double)(d.Bottom-112),y));
+      petWindow.Top=Math.Max(d.Top,Math.Min(d.Bottom-112,y));
       // The stored bounds follow the pet, so restoring opens the window on the side and height
       // where the pet was left.
       restoreBounds.X=petWindow.Left+44<d.Left+d.Width/2?d.Left:d.Right-restoreBounds.Width;
@@ -296,7 +296,7 @@ partial class TaskWindow : Form {
     if(!Regex.IsMatch(id??"","^[a-f0-9-]{36}$")||migrated.Contains(id))return;migrated.Add(id);
     string path=Path.Combine(folder,id+".json");
     // Queue files over 8 MB are skipped, the same limit as MaxJsonLength.
-    try{if(!File.Exists(path)||new FileInfo(path).Length>8388608)return;
+    try{if(!File.Exists(path)||new FileInfo(path).Length>json.MaxJsonLength)return;
       var d=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(path));
       if(d.ContainsKey("pending"))Notify(new{type="legacyQueue",userId=id,pending=d["pending"]});
     }catch{}}
