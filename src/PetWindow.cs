@@ -44,8 +44,8 @@ using System.Windows.Threading;
             sheet.EndInit();
             sheet.Freeze();
             foreach (object frame in (IEnumerable)pet["frames"]) {
-                int[] x = ((IEnumerable)frame).Cast<object>().Select<object, int>(Convert.ToInt32).ToArray();
-                frames.Add(Isolate(new CroppedBitmap(sheet, new Int32Rect(x[0], x[1], x[2], x[3]))));
+                int[] rect = ((IEnumerable)frame).Cast<object>().Select<object, int>(Convert.ToInt32).ToArray();
+                frames.Add(Isolate(new CroppedBitmap(sheet, new Int32Rect(rect[0], rect[1], rect[2], rect[3]))));
             }
             // One shared scale for all frames fits the widest and tallest frame into an 80 by 104
             // area, so frames keep their relative size.
